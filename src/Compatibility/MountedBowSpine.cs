@@ -13,7 +13,7 @@ namespace PotatoRider
   internal static class MountedBowSpine
   {
     private static Action<Player> nockedArrow;
-    private const string BetterArcheryId = "archer.mods.betterarchery";
+    private const string BetterArcheryId = "ishid4.mods.betterarchery";
 
     internal static void Enable(Harmony harmony)
     {
