@@ -89,8 +89,8 @@ public class Character : MonoBehaviour
 {
   private static readonly List<Character> s_characters = new List<Character>();
   public string m_name = "";
-  public float m_turnSpeed = 300f;
-  public float m_runTurnSpeed = 300f;
+  public float m_turnSpeed = 75f;
+  public float m_runTurnSpeed = 120f;
   public float m_speed = 2f;
   public float m_runSpeed = 6f;
   public float m_acceleration = 1f;
