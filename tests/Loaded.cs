@@ -21,7 +21,7 @@ public sealed class Loaded
     Paths.ConfigPath = Directory.CreateTempSubdirectory("potato").FullName;
     ConfigFile = Path.Combine(Paths.ConfigPath, "potato.rider.cfg");
     File.WriteAllText(ConfigFile, "[1 - Riding]\nSteer with the keys = true\n[1 - Steering]\nSteer with the keys = false\n"
-      + "Turn speed percent = 150\n[3 - Bow]\nMargin inside the arc = 5\n[5 - Calling]\nCall key = K\nWhistle loudness = 10\n");
+      + "Turn speed percent = 150\nSeconds to full trot = soon\n[3 - Bow]\nMargin inside the arc = 5\n[5 - Calling]\nCall key = K\nWhistle loudness = 10\n");
     Console.SetOut(new StringWriter(Log));
     Chainloader.Load<BetterArchery.BetterArcheryPlugin>();
     Chainloader.Load<OdinHorse.OdinHorsePlugin>();
