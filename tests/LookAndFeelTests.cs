@@ -111,7 +111,6 @@ public class LookAndFeelTests : Riding
     var wolf = Host.Tame("Wolf(Clone)", "Wolf");
     wolf.GetComponent<Rigidbody>().interpolation = RigidbodyInterpolation.Extrapolate;
     player.StartDoodadControl(Saddle(wolf));
-    player.StopDoodadControl();
     Assert.Equal(RigidbodyInterpolation.Extrapolate, wolf.GetComponent<Rigidbody>().interpolation);
 
     var boar = Host.Tame("Boar(Clone)", "Boar");
