@@ -61,7 +61,7 @@ public abstract class Riding : IDisposable
 
   protected Humanoid Ride(string name = "Wolf(Clone)")
   {
-    var mount = Host.Tame(name, Utils.GetPrefabName(new GameObject(name)));
+    var mount = Host.Tame(name, name.Split('(')[0]);
     player.StartDoodadControl(Saddle(mount));
     // No turn eased in from an earlier test's keys.
     Mod("Steering").Field("turnEased").SetValue(0f);

@@ -41,7 +41,7 @@ public class LookAndFeelTests : Riding
 
   private Humanoid RideWithIcon(string name, Sprite icon)
   {
-    ZNetScene.instance.m_prefabs.Add(new GameObject(Utils.GetPrefabName(new GameObject(name))));
+    ZNetScene.instance.m_prefabs.Add(new GameObject(name.Split('(')[0]));
     var mount = Ride(name);
     Saddle(mount).m_mountIcon = icon;
     Host.Frame();
