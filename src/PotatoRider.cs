@@ -100,8 +100,8 @@ namespace PotatoRider
       }
 
       // If you're already aboard this very one, whistling it again can't do anything.
-      if (player.GetDoodadController() is Sadle onCorrectMount
-          && onCorrectMount && ReferenceEquals(onCorrectMount.GetCharacter(), mount))
+      if (player.GetDoodadController() is Sadle saddle
+          && saddle && ReferenceEquals(saddle.GetCharacter(), mount))
         return;
 
       var following = netView.GetZDO().GetString(ZDOVars.s_follow, "");
@@ -218,20 +218,20 @@ namespace PotatoRider
         // The method is on every player and runs for them all.
         if (__instance != Player.m_localPlayer) return;
 
-        if (shipControl is not Sadle { } doodadController || !doodadController || !doodadController.GetCharacter()) return;
+        if (shipControl is not Sadle { } saddle || !saddle || !saddle.GetCharacter()) return;
 
-        var character = doodadController.GetCharacter();
+        var character = saddle.GetCharacter();
         var mountNetView = character.GetComponent<ZNetView>();
         if (!mountNetView || !mountNetView.IsValid()) return;
 
-        var log = mountNetView.GetZDO();
-        var tag = log.GetString(MountIdKey, "");
+        var zdo = mountNetView.GetZDO();
+        var tag = zdo.GetString(MountIdKey, "");
         if (string.IsNullOrEmpty(tag))
         {
           tag = Guid.NewGuid().ToString("N");
 
           if (!mountNetView.IsOwner()) mountNetView.ClaimOwnership();
-          log.Set(MountIdKey, tag);
+          zdo.Set(MountIdKey, tag);
         }
 
         __instance.m_customData[LastMount] = tag;
@@ -251,9 +251,9 @@ namespace PotatoRider
         // The method is on every player and runs for them all.
         if (__instance != Player.m_localPlayer) return;
 
-        if (__instance.GetDoodadController() is not Sadle { } doodadController || !doodadController) return;
+        if (__instance.GetDoodadController() is not Sadle { } saddle || !saddle) return;
 
-        var character = doodadController.GetCharacter();
+        var character = saddle.GetCharacter();
         var monsterAI = character ? character.GetComponent<MonsterAI>() : null;
         var mountNetView = character ? character.GetComponent<ZNetView>() : null;
         if (!monsterAI || !mountNetView || !mountNetView.IsValid()) return;

@@ -62,12 +62,12 @@ namespace PotatoRider
 
       private static void Postfix(Hud __instance, Player player)
       {
-        if (!player || player.GetDoodadController() is not Sadle { } controller || !controller) return;
+        if (!player || player.GetDoodadController() is not Sadle { } saddle || !saddle) return;
 
         // A saddle with an icon of its own keeps it.
-        if (controller.m_mountIcon && controller.m_mountIcon != LoxIcon()) return;
+        if (saddle.m_mountIcon && saddle.m_mountIcon != LoxIcon()) return;
 
-        var mount = controller.GetCharacter();
+        var mount = saddle.GetCharacter();
         if (!mount || Utils.GetPrefabName(mount.gameObject) == "Lox") return;
 
         var sprite = IconFor(mount);
