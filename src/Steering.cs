@@ -25,7 +25,7 @@ namespace PotatoRider
         // Seconds from standing to walking pace for mounts other than the Odin Horse.
         private const float QuickSeconds = 0.3f;
         // Mounts other than the Odin Horse walk at least this share of their run speed.
-        private const float TrotShareOfGallop = 0.33333334f;
+        private const float TrotShareOfGallop = 1.0f / 3.0f;
 
         private static Sadle cameraFor;
 
