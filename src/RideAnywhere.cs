@@ -8,9 +8,9 @@ namespace PotatoRider
 {
     internal static class RideAnywhere
     {
-        internal static BepInEx.Configuration.ConfigEntry<bool> Enabled;
-        internal static BepInEx.Configuration.ConfigEntry<KeyCode> Key;
-        private static BepInEx.Configuration.ConfigEntry<bool> mountUpAdjust;
+        internal static ConfigEntry<bool> Enabled;
+        internal static ConfigEntry<KeyCode> Key;
+        private static ConfigEntry<bool> mountUpAdjust;
         private static bool mountUpLooked;
 
         internal static void Bind(ConfigFile config)
