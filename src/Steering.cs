@@ -99,8 +99,8 @@ namespace PotatoRider
         [HarmonyPatch(typeof(Sadle), nameof(Sadle.ApplyControlls))]
         internal static class Keyboard
         {
-            // 600: rewrites the keys before lower-priority prefixes read them.
-            [HarmonyPriority(600)]
+            // High: rewrites the keys before lower-priority prefixes read them.
+            [HarmonyPriority(Priority.High)]
             private static void Prefix(Sadle __instance, ref Vector3 moveDir, ref Vector3 lookDir, bool run, ref bool block)
             {
                 if (!Keys.Value || Ridden(Player.m_localPlayer) != __instance)
